@@ -3,17 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx;
 using EntityStates;
-using EntityStates.Commando;
 using R2API;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Navigation;
 using RoR2.Skills;
-using RoR2.UI;
-using RoR2.UI.SkinControllers;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace GALVARO.Plasma
 {

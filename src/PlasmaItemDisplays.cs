@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using HG.Reflection;
-using MonoMod.Cil;
 using R2API;
 using RoR2;
 using UnityEngine;

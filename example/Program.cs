@@ -56,7 +56,10 @@ anything else  the game console (plasma_spawn_prismatic, plasma_spawn_crystals)"
             case "move": Session.Move(F(w[1]), F(w[2])); break;
             case "level": Session.Level(int.Parse(w[1])); break;
             case "give": Session.Give(w[1], w.Length > 2 ? int.Parse(w[2]) : 1); break;
-            case "spawn": Console.WriteLine("Spawned " + Session.Spawn(w[1], new Vector3(F(w[2]), F(w[3]), F(w[4]))).name.Replace("(Clone)", "") + " as monster " + Session.monsters.Count); break;
+            case "spawn":
+                var body = Session.Spawn(w[1], new Vector3(F(w[2]), F(w[3]), F(w[4])));
+                Console.WriteLine($"Spawned {body.name.Replace("(Clone)", "")} as monster {Session.monsters.IndexOf(body) + 1}");
+                break;
             case "fire": Console.WriteLine(Session.Fire(int.Parse(w[1]))); break;
             case "lobby": foreach (var l in Session.Lobby("HRPlasma", F(w[1]))) Console.WriteLine(l); break;
             case "status": Console.WriteLine(Session.Describe()); break;

@@ -22,7 +22,8 @@ namespace StandIn
         static readonly HashSet<GameObject> persistent = new HashSet<GameObject>();
         static readonly LocalUser user = new LocalUser();
         public static BaseUnityPlugin[] plugins = new BaseUnityPlugin[0];
-        public static readonly List<CharacterBody> monsters = new List<CharacterBody>();
+        /// <summary>Every living body but the player's, in spawn order.</summary>
+        public static List<CharacterBody> monsters => CharacterBody.readOnlyInstancesList.Where(b => b && b != player).ToList();
         public static CharacterBody player => user.cachedBody;
         static string folder;
 
@@ -77,7 +78,6 @@ namespace StandIn
 
         public static void EndRun()
         {
-            monsters.Clear();
             user.cachedMaster = null;
             foreach (var root in Engine.Live.Where(b => b).Select(b => b.transform.root.gameObject).Distinct().Where(go => !persistent.Contains(go) && go.transform.parent == null).ToArray())
                 UnityEngine.Object.Destroy(root);
@@ -111,22 +111,24 @@ namespace StandIn
 
         public static void Aim(Vector3 direction) { if (player) player.inputBank.aimDirection = direction; }
         public static void Move(float x, float z) { if (player) player.inputBank.moveVector = new Vector3(x, 0, z).normalized; }
-        public static void Level(int level) { if (player) player.SetLevel(level); }
+        public static void Level(int level) { if (player) player.SetLevel(level); Wait(Engine.Step); }
         public static void Give(string item, int count)
         {
             var def = ItemCatalog.FindItemDef(item) ?? throw new ArgumentException("No item " + item);
-            user.cachedMaster.inventory.GiveItem(def, count);
+            if (user.cachedMaster) user.cachedMaster.inventory.GiveItem(def, count);
+            Wait(Engine.Step);
         }
 
         /// <summary>Spawns a monster from the game's spawn card, or a master by name.</summary>
         public static CharacterBody Spawn(string what, Vector3 position)
         {
-            var card = Addressables.LoadAssetAsync<CharacterSpawnCard>($"RoR2/Base/{Capital(what)}/csc{Capital(what)}.asset").WaitForCompletion();
-            var prefab = card ? card.prefab : MasterCatalog.FindMasterPrefab(what) ?? throw new ArgumentException("No monster " + what);
+            var prefab = MasterCatalog.FindMasterPrefab(what)
+                ?? Addressables.LoadAssetAsync<CharacterSpawnCard>($"RoR2/Base/{Capital(what)}/csc{Capital(what)}.asset").WaitForCompletion()?.prefab
+                ?? throw new ArgumentException("No monster " + what);
             var master = UnityEngine.Object.Instantiate(prefab).GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Monster;
             var body = master.SpawnBody(position, Quaternion.identity);
-            monsters.Add(body);
+            Wait(Engine.Step);
             return body;
         }
 
@@ -135,7 +137,8 @@ namespace StandIn
         /// <summary>Monster n (from 1) fires its projectile at its target.</summary>
         public static string Fire(int n)
         {
-            var body = n >= 1 && n <= monsters.Count ? monsters[n - 1] : null;
+            var others = monsters;
+            var body = n >= 1 && n <= others.Count ? others[n - 1] : null;
             if (!body) return "No living monster " + n;
             var name = body.name.Replace("(Clone)", "");
             if (!GameAssets.attacks.TryGetValue(name, out var attack)) return name + " has no projectile";
@@ -144,7 +147,8 @@ namespace StandIn
             return name + " fired";
         }
 
-        public static void Console(string line) => RoR2.Console.instance.SubmitCmd(player, line);
+        /// <summary>Runs a console line; the game takes it in on a frame.</summary>
+        public static void Console(string line) { RoR2.Console.instance.SubmitCmd(player, line); Wait(Engine.Step); }
 
         /// <summary>Shows the survivor on the character-select display for that long, with the
         /// scene camera in front of it; returns the visual's path, a line every second.</summary>
@@ -171,7 +175,8 @@ namespace StandIn
             var text = new StringBuilder();
             text.AppendLine($"time {Time.time:0.00}s" + (Run.instance ? $", run: stages cleared {Run.instance.stageClearCount}, loops {Run.instance.loopClearCount}" : ", no run"));
             if (player) text.AppendLine("player " + Describe(player));
-            for (int i = 0; i < monsters.Count; i++) text.AppendLine($"monster {i + 1} " + (monsters[i] ? Describe(monsters[i]) : "dead"));
+            var others = monsters;
+            for (int i = 0; i < others.Count; i++) text.AppendLine($"monster {i + 1} " + Describe(others[i]));
             foreach (var b in Engine.Live.Where(b => b && (b is PickupDropletController || b is GenericPickupController || b is RoR2.Projectile.ProjectileSimple)))
                 text.AppendLine($"{b.GetType().Name} {b.name} at {b.transform.position}" + (b is PickupDropletController d ? " item " + PickupCatalog.GetItemDef(d.pickupIndex)?.name : b is GenericPickupController g ? " item " + PickupCatalog.GetItemDef(g.pickupIndex)?.name : $" heading {b.transform.forward}"));
             return text.ToString().TrimEnd();

@@ -1,0 +1,25 @@
+using System;
+using RoR2;
+using StandIn;
+using Xunit;
+
+// The stand-in game is one process-wide world, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GALVARO.Plasma.Tests
+{
+    /// <summary>Boots the mod once through the host session, as the example does.</summary>
+    static class Host
+    {
+        internal static void Boot() => Session.Boot(AppContext.BaseDirectory);
+
+        /// <summary>A run whose arrival is over, with Plasma in control.</summary>
+        internal static CharacterBody Run(int loops = 0)
+        {
+            Boot();
+            var body = Session.StartRun("HRPlasma", false, 0, loops);
+            Session.Wait(7);
+            return body;
+        }
+    }
+}

@@ -327,13 +327,15 @@ namespace RoR2
         public static void Init()
         {
             instance = new Console();
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            var game = typeof(Console).Assembly;
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a == game || a.GetReferencedAssemblies().Any(n => n.Name == game.GetName().Name)))
             {
                 Type[] types;
                 try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException) { continue; }
                 foreach (var method in types.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
                 {
-                    var attribute = method.GetCustomAttribute<ConCommandAttribute>();
+                    ConCommandAttribute attribute;
+                    try { attribute = method.GetCustomAttribute<ConCommandAttribute>(); } catch (TypeLoadException) { continue; }
                     if (attribute != null) instance.commands[attribute.commandName.ToLowerInvariant()] = (method, attribute);
                 }
             }

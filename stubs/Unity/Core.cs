@@ -463,7 +463,13 @@ namespace StandIn
             awake.Remove(b); started.Remove(b); live.Remove(b);
         }
 
-        static int Order(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(Behaviour b)
+        {
+            var type = b.GetType();
+            if (!orders.TryGetValue(type, out var order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
 
         static void Phase(string name)
         {

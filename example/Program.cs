@@ -15,7 +15,7 @@ press primary|secondary|utility|special|KEY
 aim X Y Z      move X Z      level N      give ITEM [COUNT]
 spawn golem|lemurian|beetle|HRPlasmaMonsterMaster X Y Z
 fire N         monster N fires its projectile at its target
-lobby SECONDS  show Plasma on the character-select display for that long
+lobby SECONDS  end the run and show Plasma on the character-select display for that long
 status         player and monsters: position, health, state, buffs, items, aim
 anything else  the game console (plasma_spawn_prismatic, plasma_spawn_crystals)";
 

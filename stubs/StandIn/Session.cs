@@ -150,10 +150,11 @@ namespace StandIn
         /// <summary>Runs a console line; the game takes it in on a frame.</summary>
         public static void Console(string line) { RoR2.Console.instance.SubmitCmd(player, line); Wait(Engine.Step); }
 
-        /// <summary>Shows the survivor on the character-select display for that long, with the
-        /// scene camera in front of it; returns the visual's path, a line every second.</summary>
+        /// <summary>Ends the run and shows the survivor on the character-select display for that
+        /// long, with the scene camera in front of it; returns the visual's path, a line a second.</summary>
         public static List<string> Lobby(string survivor, float seconds)
         {
+            EndRun();
             var def = SurvivorCatalog.FindSurvivorDef(survivor) ?? throw new ArgumentException("No survivor " + survivor);
             var display = UnityEngine.Object.Instantiate(def.displayPrefab);
             var rig = new GameObject("LobbyCamera").AddComponent<CameraRigController>();

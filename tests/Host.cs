@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using RoR2;
 using StandIn;
 using Xunit;
@@ -11,7 +12,19 @@ namespace GALVARO.Plasma.Tests
     /// <summary>Boots the mod once through the host session, as the example does.</summary>
     static class Host
     {
-        internal static void Boot() => Session.Boot(AppContext.BaseDirectory);
+        static string log;
+
+        /// <summary>Boots on the first call; returns what the boot printed.</summary>
+        internal static string Boot()
+        {
+            if (log != null) return log;
+            var console = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { Session.Boot(AppContext.BaseDirectory); }
+            finally { System.Console.SetOut(console); }
+            return log = output.ToString();
+        }
 
         /// <summary>A run whose arrival is over, with Plasma in control.</summary>
         internal static CharacterBody Run(int loops = 0)

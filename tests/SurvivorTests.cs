@@ -26,7 +26,10 @@ namespace GALVARO.Plasma.Tests
         [Fact]
         public void J1_ContentIsRegistered()
         {
-            Host.Boot();
+            var log = Host.Boot();
+            Assert.Contains("Plasma content setup completed", log);
+            Assert.Contains("Plasma fit: height=2.47", log);
+            Assert.Matches(@"Plasma item mounts: (\d+) attached to Plasma's rig; \1 calibrated from mesh bounds", log);
             var survivor = SurvivorCatalog.FindSurvivorDef("HRPlasma");
             Assert.NotNull(survivor);
             var body = BodyCatalog.FindBodyPrefab("HRPlasmaBody");

@@ -33,7 +33,6 @@ namespace RoR2
     {
         public DamageInfo damageInfo;
         public HealthComponent victim;
-        public CharacterBody victimBody => victim ? victim.body : null;
         public CharacterBody attackerBody;
         public float damageDealt;
     }
@@ -130,14 +129,12 @@ namespace RoR2
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays;
         }
-        [Serializable] public struct LightInfo { public Light light; public Color defaultColor; }
+        [Serializable] public struct LightInfo { }
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         [SerializeField] private SkinnedMeshRenderer mainSkinnedMeshRenderer;
     }
-
-    public sealed class Light : Behaviour { }
 
     public sealed class ModelSkinController : MonoBehaviour { public SkinDef[] skins = new SkinDef[0]; }
 
@@ -168,7 +165,6 @@ namespace RoR2
     {
         public string skillName;
         [SerializeField] private SkillFamily _skillFamily;
-        public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef => _skillFamily ? _skillFamily.defaultSkillDef : null;
         public int stock { get; private set; }
         public float cooldownRemaining { get; private set; }
@@ -312,7 +308,6 @@ namespace RoR2
         }
 
         public void SetLevel(float value) { level = value; statsDirty = true; }
-        public void MarkAllStatsDirty() => statsDirty = true;
 
         public int GetBuffCount(BuffDef buff) => buff && buff.buffIndex >= 0 && (int)buff.buffIndex < buffs.Length ? buffs[(int)buff.buffIndex] : 0;
         public bool HasBuff(BuffDef buff) => GetBuffCount(buff) > 0;
@@ -381,7 +376,6 @@ namespace RoR2
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public CharacterBody GetBody() => bodyInstance ? bodyInstance.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstance;
 
         /// <summary>Creates the body; a preferred initial state other than Uninitialized replaces the
         /// Body machine's own initial state.</summary>

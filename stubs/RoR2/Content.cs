@@ -191,10 +191,10 @@ namespace RoR2
         public ProjectileGhostReplacement[] projectileGhostReplacements;
         public MinionSkinReplacement[] minionSkinReplacements;
         public CharacterModel.LightInfo[] lightReplacements;
-        [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public struct GameObjectActivation { }
+        [Serializable] public struct MeshReplacement { }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
     }
 
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
@@ -301,7 +301,6 @@ namespace RoR2
     public static class UnlockableCatalog
     {
         public static UnlockableDef[] unlockableDefs = new UnlockableDef[0];
-        public static UnlockableDef GetUnlockableDef(string name) => unlockableDefs.FirstOrDefault(u => u.cachedName == name);
     }
 
     static class Catalogs

@@ -26,7 +26,6 @@ namespace RoR2
     {
         public enum EliteRules { Default, ArtifactOnly, Lunar }
         public GameObject prefab;
-        public EliteRules eliteRules;
     }
 
     [Serializable] public struct ItemCountPair { public ItemDef itemDef; public int count; }

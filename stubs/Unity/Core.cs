@@ -16,7 +16,6 @@ namespace UnityEngine
         internal bool destroyed;
         string name_ = "";
         public virtual string name { get => name_; set => name_ = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         public override string ToString() => name;
         public override int GetHashCode() => id;
@@ -43,7 +42,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
     }
 
-    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class ScriptableObject : Object
     {
@@ -155,15 +153,12 @@ namespace UnityEngine
             get => enabled_;
             set { if (enabled_ == value) return; enabled_ = value; Engine.EnabledChanged(this); }
         }
-        public bool isActiveAndEnabled => enabled_ && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { while (routine.MoveNext()) { } return null; }
     }
 
-    public sealed class Coroutine { }
 
     public sealed class Transform : Component, IEnumerable<Transform>
     {
@@ -175,16 +170,8 @@ namespace UnityEngine
 
         public Transform parent { get => parent_; set => SetParent(value, true); }
         public Transform root => parent_ ? parent_.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        public Transform Find(string path)
-        {
-            var t = this;
-            foreach (var part in path.Split('/')) { t = t.children.FirstOrDefault(c => c.name == part); if (!t) return null; }
-            return t;
-        }
 
         public void SetParent(Transform value, bool worldPositionStays = true)
         {
@@ -216,7 +203,6 @@ namespace UnityEngine
             set => localRotation = parent_ ? Quaternion.Inverse(parent_.rotation) * value : value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parent_ ? Vector3.Scale(parent_.lossyScale, localScale) : localScale;
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -226,11 +212,9 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public bool IsChildOf(Transform other) { for (var t = this; t; t = t.parent_) if (t == other) return true; return false; }
     }
 

@@ -18,7 +18,6 @@ namespace UnityEngine
             if (index < 0 || index >= positions.Length) Debug.LogError("LineRenderer.SetPosition index out of bounds!");
             else positions[index] = position;
         }
-        public Vector3 GetPosition(int index) => index >= 0 && index < positions.Length ? positions[index] : Vector3.zero;
         [field: SerializeField] public bool useWorldSpace { get; set; } = true;
         [field: SerializeField] public LineAlignment alignment { get; set; }
         [field: SerializeField] public float widthMultiplier { get; set; } = 1f;
@@ -93,7 +92,6 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public bool isPlaying => playing;
         public void Play(bool withChildren = true) => Each(withChildren, true);
         public void Stop(bool withChildren = true) => Each(withChildren, false);
         void Each(bool withChildren, bool play)

@@ -48,7 +48,7 @@ namespace UnityEngine.Networking
 
     public static class NetworkClient { public static bool active { get; set; } }
 
-    public sealed class NetworkIdentity : Component { public bool localPlayerAuthority; }
+    public sealed class NetworkIdentity : Component { }
 
     public sealed class NetworkWriter
     {

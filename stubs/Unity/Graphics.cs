@@ -146,7 +146,6 @@ namespace UnityEngine
             }
             return GetIndices(submesh);
         }
-        public MeshTopology GetTopology(int submesh) => subMeshes[submesh].topology;
 
         public int blendShapeCount => shapes.Length;
         public int GetBlendShapeIndex(string blendShapeName) => Array.FindIndex(shapes, s => s.name == blendShapeName);
@@ -273,9 +272,7 @@ namespace UnityEngine
         int Wrap(int i, int n) => wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(i, 0, n - 1) : (i % n + n) % n;
         int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
 
-        public Color GetPixel(int x, int y) => Pixels()[Index(x, y)];
         public void SetPixel(int x, int y, Color color) => Pixels()[Index(x, y)] = Fit(color);
-        public Color[] GetPixels() => Array.ConvertAll(Pixels(), c => (Color)c);
         public Color32[] GetPixels32() => (Color32[])Pixels().Clone();
         public void SetPixels(Color[] colors) => Fill(colors, c => Fit(c));
         public void SetPixels32(Color32[] colors) => Fill(colors, Fit);
@@ -390,13 +387,11 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => keywords = new HashSet<string>(keywords) { keyword };
         public void DisableKeyword(string keyword) { var k = new HashSet<string>(keywords); k.Remove(keyword); keywords = k; }
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty => values.Count == 0;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
@@ -446,11 +441,6 @@ namespace UnityEngine
         {
             block.Clear();
             if (properties != null) foreach (var p in properties.values) block.values[p.Key] = p.Value;
-        }
-        public void GetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            properties.Clear();
-            foreach (var p in block.values) properties.values[p.Key] = p.Value;
         }
     }
 
@@ -548,7 +538,6 @@ namespace UnityEngine
         public float normalizedTime { get; }
         public float length { get; }
         public float speed { get; }
-        public bool IsName(string name) => state != null && (name == state || name.EndsWith("." + state));
     }
 
     // No controller: whoever drives the stand-in names the playing state with Play and its clip
@@ -583,7 +572,6 @@ namespace UnityEngine
         public CameraType cameraType { get; set; } = CameraType.Game;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
-        public float fieldOfView { get; set; } = 60f;
 
         void OnEnable() => live.Add(this);
         void OnDisable() => live.RemoveAll(c => ReferenceEquals(c, this));

@@ -345,11 +345,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Shader : Object
-    {
-        // The property names the shader declares: a Material made from it reports them in HasProperty.
-        public string[] properties { get; set; } = new string[0];
-    }
+    public sealed class Shader : Object { }
 
     // Properties live in one dictionary per material, replaced on each write, so a shallow
     // Object.Instantiate copy and its source never share later changes.
@@ -383,7 +379,7 @@ namespace UnityEngine
         public Color GetColor(string name) => Get<Color>(name);
         public void SetTexture(string name, Texture value) => Set(name, value);
         public Texture GetTexture(string name) => Get<Texture>(name);
-        public bool HasProperty(string name) => values.ContainsKey(name) || (shader?.properties?.Contains(name) ?? false);
+        public bool HasProperty(string name) => values.ContainsKey(name);
 
         public void EnableKeyword(string keyword) => keywords = new HashSet<string>(keywords) { keyword };
         public void DisableKeyword(string keyword) { var k = new HashSet<string>(keywords); k.Remove(keyword); keywords = k; }

@@ -32,7 +32,6 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> items = new List<T>();
         public void Add(T[] assets) => items.AddRange(assets);
-        public int Length => items.Count;
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -70,7 +69,6 @@ namespace RoR2.ContentManagement
     public static class ContentManager
     {
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        public static ContentPack[] allLoadedContentPacks { get; private set; } = new ContentPack[0];
 
         static void Run(IEnumerator routine) { while (routine.MoveNext()) if (routine.Current is IEnumerator inner) Run(inner); }
 
@@ -89,7 +87,6 @@ namespace RoR2.ContentManagement
                 if (args.output.identifier != provider.identifier) throw new InvalidOperationException("Content pack identifier does not match its provider: " + provider.identifier);
                 packs.Add(args.output);
             }
-            allLoadedContentPacks = packs.ToArray();
             Catalogs.Build(packs);
         }
     }

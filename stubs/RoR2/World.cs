@@ -311,7 +311,6 @@ namespace RoR2
     {
         public List<string> userArgs;
         public CharacterBody senderBody;
-        public string commandName;
         public CharacterBody TryGetSenderBody() => senderBody;
         public void Log(string message) => Debug.Log(message);
     }
@@ -346,7 +345,7 @@ namespace RoR2
             if (words.Length == 0) return;
             if (!commands.TryGetValue(words[0].ToLowerInvariant(), out var command)) { Debug.Log("Unknown command: " + words[0]); return; }
             if ((command.attribute.flags & (ConVarFlags.SenderMustBeServer | ConVarFlags.SenderMustBeAdmin)) != 0 && !NetworkServer.active) { Debug.Log("Only the server may run " + words[0]); return; }
-            var args = new ConCommandArgs { userArgs = words.Skip(1).ToList(), senderBody = sender, commandName = words[0] };
+            var args = new ConCommandArgs { userArgs = words.Skip(1).ToList(), senderBody = sender };
             try { command.method.Invoke(null, new object[] { args }); }
             catch (TargetInvocationException e) { Debug.Log(e.InnerException.Message); }
         }

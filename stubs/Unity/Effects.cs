@@ -108,12 +108,9 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            public MinMaxGradient(Gradient gradient) { this.gradient = gradient; color = Color.white; }
-            public MinMaxGradient(Color color) { gradient = null; this.color = color; }
+            public MinMaxGradient(Gradient gradient) => this.gradient = gradient;
             public Gradient gradient { get; set; }
-            public Color color { get; set; }
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         public struct MainModule

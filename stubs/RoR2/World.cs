@@ -145,7 +145,7 @@ namespace RoR2
     /// the first unless bodies are left out of the stopper mask.</summary>
     public sealed class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet }
+        public enum FalloffModel { None }
         public GameObject owner, weapon, tracerEffectPrefab, hitEffectPrefab;
         public Vector3 origin, aimVector;
         public string muzzleName;
@@ -298,7 +298,7 @@ namespace RoR2
         public static float GetFadeAmount() => fade;
     }
 
-    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeAdmin = 2, Cheat = 4, SenderMustBeServer = 8 }
+    [Flags] public enum ConVarFlags { SenderMustBeAdmin = 2, SenderMustBeServer = 8 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ConCommandAttribute : Attribute
@@ -357,7 +357,7 @@ namespace RoR2.CharacterAI
     /// <summary>Targets the nearest enemy body, and aims its body at it through UpdateBodyAim.</summary>
     public sealed class BaseAI : MonoBehaviour
     {
-        public struct BodyInputs { public Vector3 desiredAimDirection, moveVector; }
+        public struct BodyInputs { public Vector3 desiredAimDirection; }
         public class Target
         {
             public GameObject gameObject;
@@ -399,10 +399,10 @@ namespace RoR2.Projectile
 {
     public struct FireProjectileInfo
     {
-        public GameObject projectilePrefab, owner, target;
+        public GameObject projectilePrefab, owner;
         public Vector3 position;
         public Quaternion rotation;
-        public float damage, force, speedOverride;
+        public float damage, speedOverride;
         public bool crit, useSpeedOverride;
     }
 

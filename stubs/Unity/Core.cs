@@ -55,7 +55,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; }
-        public GameObject() : this("GameObject") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -63,7 +62,6 @@ namespace UnityEngine
             Attach(transform);
             foreach (var type in types) AddComponent(type);
         }
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
@@ -80,7 +78,6 @@ namespace UnityEngine
         }
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c && c is T);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (component as Object); }
         public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -127,12 +124,9 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public override string name { get => gameObject is null ? base.name : gameObject.name; set => gameObject.name = value; }
+        public override string name => gameObject is null ? base.name : gameObject.name;
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -168,7 +162,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parent_; set => SetParent(value, true); }
+        public Transform parent => parent_;
         public Transform root => parent_ ? parent_.root : this;
         public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -202,11 +196,10 @@ namespace UnityEngine
             get => parent_ ? parent_.rotation * localRotation : localRotation;
             set => localRotation = parent_ ? Quaternion.Inverse(parent_.rotation) * value : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parent_ ? Vector3.Scale(parent_.lossyScale, localScale) : localScale;
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
@@ -223,8 +216,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute { public Type type; public RequireComponent(Type type) => this.type = type; }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
 
     public static class Time
     {
@@ -236,7 +227,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, Alpha1 = 49, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10 }
+    public enum KeyCode { F7 = 288, F8 }
 
     public static class Input
     {
@@ -247,7 +238,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
@@ -476,12 +466,6 @@ namespace StandIn
             Phase("Update");
             Input.pressed.Clear();
             Phase("LateUpdate");
-        }
-
-        /// <summary>Advances the clock by whole frames.</summary>
-        public static void Run(float seconds)
-        {
-            for (int i = 0, n = Mathf.Max(1, Mathf.RoundToInt(seconds / Step)); i < n; i++) Frame();
         }
 
         public static void Press(KeyCode key) => Input.pressed.Add(key);

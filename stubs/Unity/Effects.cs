@@ -1,13 +1,13 @@
 // Stand-in for Unity's effect types (UnityEngine): LineRenderer, ParticleSystem with its modules,
-// ParticleSystemRenderer and Gradient. Unity cannot be had here; settings are stored and read back,
-// Gradient.Evaluate is real, and no particles are simulated or drawn.
+// ParticleSystemRenderer and Gradient. Unity cannot be had here; settings are stored, and no particles
+// are simulated or drawn.
 using System;
 
 namespace UnityEngine
 {
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
+    public enum LineAlignment { View = 0 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemShapeType { Cone = 4 }
 
     public sealed class LineRenderer : Renderer
     {
@@ -54,22 +54,6 @@ namespace UnityEngine
             Array.Sort(r, (a, b) => time(a).CompareTo(time(b)));
             return r;
         }
-        // Blend mode: linear between the neighbouring keys, held flat beyond the first and last.
-        static T Sample<T>(T[] keys, float t, Func<T, float> time, Func<T, T, float, T> lerp, T none)
-        {
-            if (keys.Length == 0) return none;
-            if (t <= time(keys[0])) return keys[0];
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= time(keys[i])) return lerp(keys[i - 1], keys[i], (t - time(keys[i - 1])) / Mathf.Max(time(keys[i]) - time(keys[i - 1]), 1e-6f));
-            return keys[keys.Length - 1];
-        }
-        public Color Evaluate(float time)
-        {
-            time = Mathf.Clamp01(time);
-            var c = Sample(colors, time, k => k.time, (a, b, f) => new GradientColorKey(Color.Lerp(a.color, b.color, f), 0f), new GradientColorKey(Color.white, 0f)).color;
-            c.a = Sample(alphas, time, k => k.time, (a, b, f) => new GradientAlphaKey(Mathf.Lerp(a.alpha, b.alpha, f), 0f), new GradientAlphaKey(1f, 0f)).alpha;
-            return c;
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer { }
@@ -93,7 +77,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public void Play(bool withChildren = true) => Each(withChildren, true);
-        public void Stop(bool withChildren = true) => Each(withChildren, false);
         void Each(bool withChildren, bool play)
         {
             foreach (var system in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }) system.playing = play;

@@ -9,27 +9,22 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum BlendMode
-    {
-        Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5,
-        OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10
-    }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4 }
+    public enum MeshTopology { Triangles = 0, Lines = 3 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
+    public enum CameraType { Game = 1 }
 
     public class UnityException : Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 
@@ -245,9 +240,7 @@ namespace UnityEngine
         Color32[] pixels;
         bool readable = true;
         public TextureFormat format { get; private set; }
-        public bool isReadable => readable;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
@@ -369,14 +362,11 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Vector2 mainTextureOffset { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         void Set(string name, object value) => values = new Dictionary<string, object>(values) { [name] = value };
         T Get<T>(string name) => values.TryGetValue(name, out var v) && v is T t ? t : default;
         public void SetFloat(string name, float value) => Set(name, value);
-        public float GetFloat(string name) => Get<float>(name);
         public void SetColor(string name, Color value) => Set(name, value);
-        public Color GetColor(string name) => Get<Color>(name);
         public void SetTexture(string name, Texture value) => Set(name, value);
         public Texture GetTexture(string name) => Get<Texture>(name);
         public bool HasProperty(string name) => values.ContainsKey(name);
@@ -390,15 +380,12 @@ namespace UnityEngine
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void Clear() => values.Clear();
     }
 
     public class Renderer : Component
     {
         [SerializeField] Material[] materials_ = new Material[0];
-        readonly List<Material> instances = new List<Material>();
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         [field: SerializeField] public bool enabled { get; set; } = true;
@@ -416,22 +403,6 @@ namespace UnityEngine
             get => (Material[])materials_.Clone();
             set => materials_ = value == null ? new Material[0] : (Material[])value.Clone();
         }
-        // Like Unity, the first read gives this renderer its own copies of the shared materials.
-        public Material material { get => Own(0); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < materials_.Length; i++) Own(i); return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
-        Material Own(int i)
-        {
-            if (i >= materials_.Length || !materials_[i]) return null;
-            var m = materials_[i];
-            if (instances.Exists(x => ReferenceEquals(x, m))) return m;
-            m = new Material(m) { name = m.name + " (Instance)" };
-            instances.Add(m);
-            return materials_[i] = m;
-        }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -445,20 +416,7 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         [SerializeField] Mesh mesh_;
-        Mesh instance;
         public Mesh sharedMesh { get => mesh_; set => mesh_ = value; }
-        // Like Unity, reading mesh gives this filter its own copy (or a new mesh if none is set).
-        public Mesh mesh
-        {
-            get
-            {
-                if (mesh_ && ReferenceEquals(mesh_, instance)) return mesh_;
-                instance = mesh_ ? Instantiate(mesh_) : new Mesh();
-                if (mesh_) instance.name = mesh_.name + " Instance";
-                return mesh_ = instance;
-            }
-            set => mesh_ = value;
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer

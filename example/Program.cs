@@ -61,7 +61,7 @@ anything else  the game console (plasma_spawn_prismatic, plasma_spawn_crystals)"
                 Console.WriteLine($"Spawned {body.name.Replace("(Clone)", "")} as monster {Session.monsters.IndexOf(body) + 1}");
                 break;
             case "fire": Console.WriteLine(Session.Fire(int.Parse(w[1]))); break;
-            case "lobby": foreach (var l in Session.Lobby("HRPlasma", F(w[1]))) Console.WriteLine(l); break;
+            case "lobby": foreach (var l in Session.Lobby("HRPlasma", "PlasmaVisual", F(w[1]))) Console.WriteLine(l); break;
             case "status": Console.WriteLine(Session.Describe()); break;
             default: Session.Console(string.Join(" ", w)); break;
         }

@@ -84,7 +84,7 @@ namespace GALVARO.Plasma.Tests
 
             var display = SurvivorCatalog.FindSurvivorDef("HRPlasma").displayPrefab;
             var basePosition = display.transform.InverseTransformPoint(Bone(display.transform, "PlasmaVisual").position);
-            var path = Session.Lobby("HRPlasma", 7).Select(l => Regex.Match(l, @"at (\(.*?\)) facing (\(.*?\))")).ToArray();
+            var path = Session.Lobby("HRPlasma", "PlasmaVisual", 7).Select(l => Regex.Match(l, @"at (\(.*?\)) facing (\(.*?\))")).ToArray();
             Assert.True(Vector3.Distance(Vector(path[0].Groups[1].Value), basePosition) > 1, "the walk-in starts at the base");
             Near(basePosition, Vector(path[^1].Groups[1].Value), .05f);
             var toCamera = new Vector3(0, 1.5f, 6) - basePosition; toCamera.y = 0;

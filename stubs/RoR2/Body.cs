@@ -14,10 +14,10 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
-    public enum DamageSource { NoneSpecified, Primary, Secondary, Utility, Special, Equipment }
+    public enum TeamIndex { None = -1, Player = 1, Monster }
+    public enum DamageSource { NoneSpecified, Primary, Secondary, Utility }
     public struct DamageTypeCombo { public DamageSource damageSource; }
-    public struct ProcChainMask { public uint mask; }
+    public struct ProcChainMask { }
 
     public class DamageInfo
     {
@@ -26,7 +26,6 @@ namespace RoR2
         public bool crit;
         public Vector3 position, force;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
     }
 
     public class DamageReport
@@ -110,7 +109,7 @@ namespace RoR2
 
     public sealed class Highlight : MonoBehaviour
     {
-        public enum HighlightColor { interactive, teleporter, pickup, custom }
+        public enum HighlightColor { custom = 3 }
         public bool useForPingHighlight, isOn;
         public HighlightColor highlightColor;
         public float strength;
@@ -235,7 +234,7 @@ namespace RoR2
     /// whenever one of them changes.</summary>
     public class CharacterBody : MonoBehaviour
     {
-        [Flags] public enum BodyFlags { None = 0, IgnoreFallDamage = 1 }
+        [Flags] public enum BodyFlags { IgnoreFallDamage = 1 }
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static IReadOnlyList<CharacterBody> readOnlyInstancesList => instances;
         public static event Action<CharacterBody> onBodyStartGlobal;

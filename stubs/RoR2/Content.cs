@@ -101,9 +101,9 @@ namespace RoR2
     public enum ItemIndex { None = -1 }
     public enum EquipmentIndex { None = -1 }
     public enum EliteIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
-    public enum ItemTag { Any, Damage, Healing, Utility, AIBlacklist }
-    public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item }
+    public enum ItemTier { Tier3, NoTier }
+    public enum ItemTag { Damage, Healing, Utility }
+    public enum ColorIndex { Tier3Item = 3 }
 
     public class BuffDef : ScriptableObject
     {
@@ -194,7 +194,7 @@ namespace RoR2
         [Serializable] public struct MinionSkinReplacement { }
     }
 
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
+    public enum ItemDisplayRuleType { ParentedPrefab }
 
     [Serializable]
     public struct ItemDisplayRule
@@ -202,7 +202,7 @@ namespace RoR2
         public ItemDisplayRuleType ruleType;
         public GameObject followerPrefab;
         public string childName;
-        public Vector3 localPos, localAngles, localScale;
+        public Vector3 localPos, localScale;
     }
 
     [Serializable] public struct DisplayRuleGroup { public ItemDisplayRule[] rules; }
@@ -217,8 +217,6 @@ namespace RoR2
     {
         public static Color GetColor(ColorIndex index) => index switch
         {
-            ColorIndex.Tier1Item => new Color32(255, 255, 255, 255),
-            ColorIndex.Tier2Item => new Color32(119, 255, 23, 255),
             ColorIndex.Tier3Item => new Color32(231, 84, 58, 255),
             _ => Color.white
         };

@@ -10,7 +10,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Vehicle = 6, Death }
 
     public struct SerializableEntityStateType
     {
@@ -33,7 +33,6 @@ namespace EntityStates
         protected CharacterDirection characterDirection => outer.GetComponent<CharacterDirection>();
         protected InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         protected SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
-        protected HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;

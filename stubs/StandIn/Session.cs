@@ -151,8 +151,8 @@ namespace StandIn
         public static void Console(string line) { RoR2.Console.instance.SubmitCmd(player, line); Wait(Engine.Step); }
 
         /// <summary>Ends the run and shows the survivor on the character-select display for that
-        /// long, with the scene camera in front of it; returns the visual's path, a line a second.</summary>
-        public static List<string> Lobby(string survivor, float seconds)
+        /// long, with the scene camera in front of it; returns the path of the object named follow, a line a second.</summary>
+        public static List<string> Lobby(string survivor, string follow, float seconds)
         {
             EndRun();
             var def = SurvivorCatalog.FindSurvivorDef(survivor) ?? throw new ArgumentException("No survivor " + survivor);
@@ -161,7 +161,7 @@ namespace StandIn
             rig.sceneCam = rig.gameObject.AddComponent<Camera>();
             rig.transform.SetPositionAndRotation(new Vector3(0, 1.5f, 6), Quaternion.LookRotation(Vector3.back));
             var lines = new List<string>();
-            var visual = display.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "PlasmaVisual");
+            var visual = display.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == follow);
             for (float t = 0; t < seconds; t += 1)
             {
                 Wait(Mathf.Min(1, seconds - t));

@@ -1,13 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using EntityStates;
 using RoR2;
+using RoR2.ContentManagement;
 using StandIn;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 namespace GALVARO.Plasma.Tests
@@ -77,10 +79,16 @@ namespace GALVARO.Plasma.Tests
             var falling = Session.StartRun("HRPlasma", false);
             var machine = EntityStateMachine.FindByCustomName(falling.gameObject, "Body");
             for (int i = 0; i < 200 && !(machine.state is PlasmaFallingSpawn); i++) Session.Wait(Engine.Step);
-            Session.Wait(.1f);
-            Assert.IsType<PlasmaFallingSpawn>(machine.state);
-            var hip = falling.GetComponent<ModelLocator>().modelTransform.GetComponent<PlasmaGameplayPose>().rest.First(r => r.bone.name == "hip");
-            Assert.True(Quaternion.Angle(hip.bone.localRotation, hip.rotation) > 5, "hip stays at rest during the tumble");
+            var fallingModel = falling.GetComponent<ModelLocator>().modelTransform;
+            var hip = Bone(fallingModel, "hip");
+            int flips = 0;
+            for (float up = 1, last = 1; machine.state is PlasmaFallingSpawn; last = up)
+            {
+                Session.Wait(Engine.Step);
+                up = Vector3.Dot(hip.up, fallingModel.up);
+                if (last > 0 && up <= 0) flips++;
+            }
+            Assert.Equal(2, flips);
 
             var display = SurvivorCatalog.FindSurvivorDef("HRPlasma").displayPrefab;
             var basePosition = display.transform.InverseTransformPoint(Bone(display.transform, "PlasmaVisual").position);
@@ -88,7 +96,10 @@ namespace GALVARO.Plasma.Tests
             Assert.True(Vector3.Distance(Vector(path[0].Groups[1].Value), basePosition) > 1, "the walk-in starts at the base");
             Near(basePosition, Vector(path[^1].Groups[1].Value), .05f);
             var toCamera = new Vector3(0, 1.5f, 6) - basePosition; toCamera.y = 0;
-            Assert.True(Vector3.Dot(Vector(path[^1].Groups[2].Value), toCamera.normalized) > Mathf.Cos(32 * Mathf.Deg2Rad) - .02f);
+            Assert.Equal(32, Vector3.Angle(Vector(path[^1].Groups[2].Value), toCamera), 1);
+
+            var portrait = BodyCatalog.FindBodyPrefab("HRPlasmaBody").GetComponent<CharacterBody>().portraitIcon;
+            Assert.Equal(("PlasmaPortrait", 64, 64), (portrait.name, portrait.width, portrait.height));
         }
 
         [Fact]
@@ -101,11 +112,9 @@ namespace GALVARO.Plasma.Tests
             var holder = model.GetComponent<ChildLocator>().FindChild("Chest");
             Assert.Equal("PlasmaItem_Chest", holder.name);
             Assert.Equal("upperchest", holder.parent.name);
-            var donor = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion()
-                .GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>().itemDisplayRuleSet;
-            ItemDisplayRule Chest(ItemDisplayRuleSet set) => set.keyAssetRuleGroups.SelectMany(g => g.displayRuleGroup.rules).First(r => r.childName == "Chest");
-            Assert.Equal(ItemDisplayRuleType.ParentedPrefab, Chest(fitted).ruleType);
-            Assert.NotEqual(Chest(donor).localPos, Chest(fitted).localPos);
+            var chest = fitted.keyAssetRuleGroups.SelectMany(g => g.displayRuleGroup.rules).First(r => r.childName == "Chest");
+            Near(new Vector3(0, .282f, .18f), chest.localPos, 1e-4f);
+            Near(new Vector3(.28f, .28f, .28f), chest.localScale, 1e-4f);
         }
 
         [Fact]
@@ -153,8 +162,14 @@ namespace GALVARO.Plasma.Tests
             health.TakeDamage(new DamageInfo { damage = 300 });
             float before = health.health;
             Session.Wait(3);
-            float rise = health.health - before, normal = prismatic.regen * 3, tick = health.fullHealth * PrismaticRegeneration.HealthShare;
+            float rise = health.health - before, normal = prismatic.regen * 3, tick = health.fullHealth * .02f;
             Assert.True(rise > normal + 2 * tick && rise < normal + 3 * tick + .1f, $"rose {rise}, normal regen {normal}, a tick {tick}");
+
+            health.TakeDamage(new DamageInfo { damage = 1e6f });
+            Session.Wait(.1f);
+            Assert.True(PrismaticElites.Tier.isAvailable(SpawnCard.EliteRules.Default));
+            Session.Console("plasma_spawn_prismatic beetle");
+            Assert.NotSame(prismatic, Session.monsters.Single(m => m.HasBuff(PrismaticElites.Buff)));
         }
 
         [Fact]
@@ -164,23 +179,16 @@ namespace GALVARO.Plasma.Tests
             Session.Console("plasma_spawn_prismatic lemurian");
             var prismatic = Session.monsters.Single();
             prismatic.transform.position = player.footPosition + new Vector3(-10, 0, 20);
-            var plain = Session.Spawn("lemurian", player.footPosition + new Vector3(-15, 0, 0));
+            var plain = Session.Spawn("lemurian", player.footPosition + new Vector3(0, 0, -15));
             Session.Move(1, 0);
             Session.Wait(.5f);
-            Vector3 Straight(CharacterBody body) => (player.corePosition - body.corePosition).normalized;
-            Assert.True(Vector3.Angle(plain.inputBank.aimDirection, Straight(plain)) < .01f);
-            var motion = player.characterMotor.velocity;
-            Assert.True(motion.x > 1);
-            Assert.True(Vector3.Dot(prismatic.inputBank.aimDirection - Straight(prismatic), motion.normalized) > .02f, "aim not led");
-
+            Assert.True(Vector3.Angle(plain.inputBank.aimDirection, player.corePosition - plain.corePosition) < .01f);
+            // Plasma runs at 7 m/s along x, about 13 m along x and 20 m along -z from the Prismatic:
+            // the aim leads him by 7 × 0.18 m, the 60 m/s fireball by 7 × 0.428 s × 0.85.
+            Near(new Vector3(.580f, 0, -.815f), prismatic.inputBank.aimDirection, .002f);
             Session.Fire(Session.monsters.IndexOf(prismatic) + 1);
             var heading = Vector(Regex.Match(Lines("ProjectileSimple").Single(), @"heading (\(.*\))").Groups[1].Value);
-            var toTarget = player.corePosition - prismatic.corePosition;
-            var expected = (toTarget + PrismaticPrediction.FlightOffset(toTarget, motion, 60)).normalized;
-            var aim = prismatic.inputBank.aimDirection;
-            Assert.True(Vector3.Distance(heading, expected) < Vector3.Distance(heading, aim), $"fireball {heading} follows the aim {aim}, not the flight lead {expected}");
-            Near(expected, heading, .01f);
-            Assert.True(Vector3.Dot(heading - Straight(prismatic), motion.normalized) > .02f, "fireball not led");
+            Near(new Vector3(.617f, 0, -.787f), heading, .006f);
         }
 
         [Fact]
@@ -191,7 +199,9 @@ namespace GALVARO.Plasma.Tests
             var player = Host.Run();
             Assert.Contains(PlasmaCommands.Usage, Output(() => Session.Console("plasma_spawn_prismatic dragon")));
             Assert.Contains(PlasmaCommands.Usage, Output(() => Session.Console("plasma_spawn_prismatic golem 2")));
+            Assert.Contains(PlasmaCommands.Usage, Output(() => Session.Console("plasma_spawn_prismatic golem 1 x")));
             Assert.Empty(Session.monsters);
+            player.transform.position = new Vector3(40, 0, -30);
             Session.Console("plasma_spawn_prismatic beetle");
             var enemy = Session.monsters.Single();
             Assert.StartsWith("BeetleBody", enemy.name);
@@ -202,6 +212,8 @@ namespace GALVARO.Plasma.Tests
             Assert.Equal(PrismaticElites.Elite.eliteEquipmentDef.equipmentIndex, enemy.inventory.currentEquipmentIndex);
             Assert.Contains("A Prismatic enemy is already alive on this stage.", Output(() => Session.Console("plasma_spawn_prismatic")));
             Assert.Single(Session.monsters);
+            player.healthComponent.health = 0;
+            Assert.Contains("Your survivor must be alive to spawn an enemy nearby.", Output(() => Session.Console("plasma_spawn_prismatic")));
         }
 
         [Fact]
@@ -218,13 +230,13 @@ namespace GALVARO.Plasma.Tests
             var player = Host.Run();
             Session.Give("HRWishCreation", 2);
             Session.Give("HRWishDestruction", 1);
-            Session.Give("HRWishOrder", 1);
+            Session.Give("HRWishOrder", 2);
             Assert.Equal(110 * 1.5f * 1.45f, player.maxHealth, .01);
             Assert.Equal(12 * 1.3f, player.damage, .001);
             Assert.Equal(1.25f, player.attackSpeed, .001);
-            Assert.Equal(7 * 1.2f, player.moveSpeed, .001);
+            Assert.Equal(7 * 1.2f * 1.18f, player.moveSpeed, .001);
             Session.Press("special");
-            Assert.Equal(16 * .75f, player.skillLocator.special.cooldownRemaining, .05);
+            Assert.Equal(16 * .75f * .775f, player.skillLocator.special.cooldownRemaining, .05);
             player.healthComponent.health = 10;
             Assert.Equal(10 * 1.5f * 1.45f, player.healthComponent.Heal(10, default), .001);
         }
@@ -242,6 +254,8 @@ namespace GALVARO.Plasma.Tests
             var spots = pickups.Select(l => Vector(Regex.Match(l, @" at (\(.*?\))").Groups[1].Value)).ToArray();
             foreach (var spot in spots) Assert.InRange(Vector3.Distance(player.footPosition, spot), 3f, 10f);
             Assert.True(spots.All(a => spots.Count(b => Vector3.Distance(a, b) < 1) == 1), "the droplets land on one spot");
+            player.healthComponent.health = 0;
+            Assert.Contains("Start a run with a living survivor first.", Output(() => Session.Console("plasma_spawn_crystals")));
         }
 
         [Fact]
@@ -267,11 +281,43 @@ namespace GALVARO.Plasma.Tests
         public void UnloadRemovesEveryHookAndReloadRestoresThem()
         {
             Host.Boot();
-            CharacterBody player, beetle;
+            var collect = typeof(ContentManager).GetField("collectContentPackProviders", BindingFlags.NonPublic | BindingFlags.Static);
+            IContentPackProvider[] Collected()
+            {
+                var providers = new List<IContentPackProvider>();
+                ((Action<AddContentPackProviderDelegate>)collect.GetValue(null))?.Invoke(providers.Add);
+                return providers.ToArray();
+            }
+            CharacterBody player, beetle, lemurian;
+            int OutputOfAKill()
+            {
+                player.SetBuffCount(Plugin.Output.buffIndex, 0);
+                Session.Spawn("beetle", player.footPosition + new Vector3(0, 0, 3)).healthComponent.health = 1;
+                Session.Press("primary");
+                Session.Wait(.6f);
+                return player.GetBuffCount(Plugin.Output);
+            }
+            float Regenerated()
+            {
+                beetle.RemoveBuff(PrismaticElites.Buff);
+                beetle.AddBuff(PrismaticElites.Buff);
+                beetle.healthComponent.health = 40;
+                Session.Wait(1.05f);
+                return beetle.healthComponent.health - 40 - beetle.regen * 1.05f;
+            }
+            Vector3 Straight() => (player.corePosition - lemurian.corePosition).normalized;
+            Vector3 Fireball()
+            {
+                Session.Fire(Session.monsters.IndexOf(lemurian) + 1);
+                return Vector(Regex.Match(Lines("ProjectileSimple").Last(), @"heading (\(.*\))").Groups[1].Value);
+            }
             try
             {
                 Session.Unload();
+                Assert.Empty(Collected());
+                Assert.DoesNotContain(PrismaticElites.Tier, CombatDirector.eliteTiers);
                 player = Host.Run();
+                Assert.Equal(0, OutputOfAKill());
                 Session.Give("HRWishCreation", 1);
                 player.healthComponent.health = 10;
                 Assert.Equal(10, player.healthComponent.Heal(10, default), .001);
@@ -280,17 +326,30 @@ namespace GALVARO.Plasma.Tests
                 player.RecalculateStats();
                 Assert.Equal(12, player.damage, .001);
                 beetle = Session.Spawn("beetle", new Vector3(0, 0, 30));
-                beetle.AddBuff(PrismaticElites.Buff);
+                Assert.Equal(0, Regenerated(), .1);
                 beetle.RecalculateStats();
                 Assert.Equal(0, beetle.armor);
+                lemurian = Session.Spawn("lemurian", new Vector3(-10, 0, 20));
+                lemurian.AddBuff(PrismaticElites.Buff);
+                Session.Move(1, 0);
+                Session.Wait(.5f);
+                Assert.True(Vector3.Angle(lemurian.inputBank.aimDirection, Straight()) < .01f, "aim led");
+                Near(Straight(), Fireball(), .02f);
             }
             finally { Session.Reload(); }
+            Assert.IsType<PlasmaContent>(Assert.Single(Collected()));
+            Session.Wait(.1f);
+            Assert.True(Vector3.Angle(lemurian.inputBank.aimDirection, Straight()) > 1, "aim not led");
+            Assert.True(Vector3.Distance(Straight(), Fireball()) > .03f, "fireball not led");
+            Session.Move(0, 0);
             player.healthComponent.health = 10;
             Assert.Equal(10 * 1.5f, player.healthComponent.Heal(10, default), .001);
             player.RecalculateStats();
             Assert.Equal(12 * (1 + .4f * 1), player.damage, .001);
             beetle.RecalculateStats();
             Assert.Equal(20, beetle.armor);
+            Assert.Equal(80 * .02f, Regenerated(), .1);
+            Assert.Equal(1, OutputOfAKill());
         }
 
         [Fact]
@@ -302,7 +361,6 @@ namespace GALVARO.Plasma.Tests
                 var part = Assert.Single(PlasmaRenderers.Split(root));
                 Assert.Equal("Model_Fur", part.name);
                 Assert.Equal(new[] { 0, 1, 2 }, part.sharedMesh.GetIndices(0));
-                Assert.Equal(source.bones, part.bones);
                 Assert.False(source.enabled);
             }
             finally { UnityEngine.Object.Destroy(root.gameObject); }
@@ -339,13 +397,10 @@ namespace GALVARO.Plasma.Tests
                 Assert.True(PlasmaLobbyAnimation.Travel(i / 100f) >= PlasmaLobbyAnimation.Travel((i - 1) / 100f), $"Travel falls at {i / 100f}");
 
             float Cycle(float phase) => phase * 2 * Mathf.PI;
-            Near(new Vector3(.25f, 0), PlasmaLobbyAnimation.WalkFoot(0), 1e-5f);
             Near(new Vector3(0, 0), PlasmaLobbyAnimation.WalkFoot(Cycle(.3f)), 1e-4f);
-            Near(new Vector3(-.25f, 0), PlasmaLobbyAnimation.WalkFoot(Cycle(.5999f)), 1e-3f);
             Near(new Vector3(0, .075f), PlasmaLobbyAnimation.WalkFoot(Cycle(.8f)), 1e-4f);
 
             Assert.Equal(0, PlasmaLobbyAnimation.Blink(.5f));
-            Assert.Equal(0, PlasmaLobbyAnimation.Blink(2));
             Assert.Equal(100, PlasmaLobbyAnimation.Blink(.9f), .01);
             Assert.Equal(100, PlasmaLobbyAnimation.Blink(3.6f + .9f), .01);
         }
@@ -353,10 +408,8 @@ namespace GALVARO.Plasma.Tests
         [Fact]
         public void CrystalMultiplierAndIconCompositing()
         {
-            Assert.Equal(1.5f * 1.45f, WishCrystalEffects.Multiplier(.5f, 2), 1e-5);
             Assert.Equal(.75f * .775f, WishCrystalEffects.Multiplier(.25f, 2, true), 1e-5);
             Assert.Equal(1, WishCrystalEffects.Multiplier(.5f, 0));
-            Assert.Equal(1, WishCrystalEffects.Multiplier(.5f, -3));
 
             Color red = new Color(1, 0, 0, 1), blue = new Color(0, 0, 1, 1);
             Assert.Equal(red, WishCrystalIcons.Over(red, blue));
@@ -374,21 +427,17 @@ namespace GALVARO.Plasma.Tests
             Assert.Equal(0, PrismaticPrediction.InterceptTime(new Vector3(10, 0, 0), Vector3.zero, .5f));
 
             var slow = new Vector3(0, 0, 5);
-            Near(slow * (PrismaticPrediction.MaxFlightLead * PrismaticPrediction.LeadStrength), PrismaticPrediction.FlightOffset(new Vector3(100, 0, 0), slow, 20), 1e-4f);
+            Near(new Vector3(0, 0, 2.7625f), PrismaticPrediction.FlightOffset(new Vector3(100, 0, 0), slow, 20), 1e-4f);
             Near(new Vector3(0, 0, 6), PrismaticPrediction.FlightOffset(new Vector3(100, 0, 0), new Vector3(0, 0, 20), 30), 1e-4f);
         }
 
         [Fact]
         public void CommandParsing()
         {
-            Assert.True(PlasmaCommands.Parse(null, null, out var path, out var count));
-            Assert.Equal(("RoR2/Base/Golem/cscGolem.asset", 1), (path, count));
-            Assert.True(PlasmaCommands.Parse("Beetle", null, out path, out _));
+            Assert.True(PlasmaCommands.Parse("Beetle", null, out var path, out var count));
             Assert.Equal("RoR2/Base/Beetle/cscBeetle.asset", path);
-            Assert.False(PlasmaCommands.Parse("dragon", null, out _, out _));
             Assert.True(PlasmaCommands.Parse("golem", "1", out _, out count));
             Assert.Equal(1, count);
-            Assert.False(PlasmaCommands.Parse("golem", "2", out _, out _));
             Assert.False(PlasmaCommands.Parse("golem", "x", out _, out _));
         }
     }

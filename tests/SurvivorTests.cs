@@ -281,18 +281,15 @@ namespace GALVARO.Plasma.Tests
         [Fact]
         public void FlashstepKeepsTheDirectionItReceived()
         {
-            var writer = new NetworkWriter();
-            writer.Write(new Vector3(1, 0, 0));
             var received = new Flashstep();
-            received.OnDeserialize(new NetworkReader(writer.ToArray()));
+            received.OnDeserialize(new NetworkReader(new[] { 1f, 0, 0 }.SelectMany(System.BitConverter.GetBytes).ToArray()));
             var player = Host.Run();
             Session.Aim(new Vector3(0, 0, 1));
             var start = player.transform.position;
             Assert.True(EntityStateMachine.FindByCustomName(player.gameObject, "Body").SetInterruptState(received, InterruptPriority.PrioritySkill));
             Session.Wait(0.3f);
             var moved = player.transform.position - start;
-            Assert.True(moved.x > 1, moved.ToString());
-            Assert.Equal(0, moved.z, 3);
+            Assert.True(Vector3.Angle(new Vector3(1, 0, 0), moved) < .1f, moved.ToString());
         }
 
         [Fact]

@@ -53,7 +53,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool activeSelf_ = true;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
         public GameObject(string name, params Type[] types)
         {
@@ -263,7 +262,7 @@ namespace UnityEngine
 
         static GameObject Copy(GameObject original, Dictionary<object, object> map)
         {
-            var go = new GameObject(original.name) { layer = original.layer, tag = original.tag };
+            var go = new GameObject(original.name) { layer = original.layer };
             go.SetActiveSilently(original.activeSelf);
             map[original] = go; map[original.transform] = go.transform;
             foreach (var c in original.components)

@@ -51,13 +51,10 @@ namespace UnityEngine.Networking
 
     public sealed class NetworkWriter
     {
-        readonly MemoryStream stream = new MemoryStream();
-        readonly BinaryWriter writer;
-        public NetworkWriter() => writer = new BinaryWriter(stream);
+        readonly BinaryWriter writer = new BinaryWriter(new MemoryStream());
         public void Write(float value) => writer.Write(value);
         public void Write(bool value) => writer.Write(value);
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
-        public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
     }
 
     public sealed class NetworkReader

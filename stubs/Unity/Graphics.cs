@@ -519,7 +519,7 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         static readonly List<Camera> live = new List<Camera>();
-        public static Camera main => live.FirstOrDefault(c => c.gameObject.tag == "MainCamera") ?? live.FirstOrDefault();
+        public static Camera main => live.FirstOrDefault();
         public static Camera[] allCameras => live.ToArray();
 
         public bool orthographic { get; set; }

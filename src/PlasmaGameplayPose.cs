@@ -332,7 +332,7 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
                 // moveBlend 0.5 and attack 0, fingers curl 21 degrees.
                 float curl = name.StartsWith("thumb") ? Mathf.Lerp(Mathf.Lerp(8f, 16f, moveBlend), 35f, attack) : Mathf.Lerp(Mathf.Lerp(12f, 30f, moveBlend), 72f, attack);
                 if (scratch > 0f && name.StartsWith("finger"))
-                    curl = 15f + Mathf.Sin(idleTime * 15f) * 7f;
+                    curl = Mathf.Lerp(curl, 15f + Mathf.Sin(idleTime * 15f) * 7f, blend);
                 // Curl is applied to the rest rotation, so it never accumulates across frames.
                 item.bone.localRotation = item.rotation * Quaternion.Euler(curl, 0f, 0f);
             }

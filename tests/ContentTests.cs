@@ -75,6 +75,13 @@ namespace GALVARO.Plasma.Tests
             Session.Press("primary");
             Session.Wait(.18f);
             Assert.True(Reach() > before + .2f, $"hand reach {before} -> {Reach()}");
+            var left = Bone(model, "fingerindex.01.L"); var right = Bone(model, "fingerindex.01.R");
+            for (int i = 0; i < 1000 && Quaternion.Angle(left.localRotation, right.localRotation) < 1; i++) Session.Wait(Engine.Step);
+            Assert.True(Quaternion.Angle(left.localRotation, right.localRotation) >= 1, "the idle scratch curls the left fingers");
+            Session.Move(0, 1);
+            Session.Wait(1);
+            Session.Move(0, 0);
+            Assert.True(Quaternion.Angle(left.localRotation, right.localRotation) < .1f, "running takes the left fingers out of the scratch");
 
             var falling = Session.StartRun("HRPlasma", false);
             var machine = EntityStateMachine.FindByCustomName(falling.gameObject, "Body");

@@ -252,10 +252,10 @@ namespace GALVARO.Plasma
                 return;
             }
 
-            var aimOrigin = body.inputBank ? body.inputBank.aimDirection : body.transform.forward;
+            var aimDirection = body.inputBank ? body.inputBank.aimDirection : body.transform.forward;
             // Offset 0.12 units along the aim direction, so the orb sits just in front of the
             // palm, or in front of the core when there is no muzzle.
-            transform.position = (anchor ? anchor.position : body.corePosition) + aimOrigin * 0.12f;
+            transform.position = (anchor ? anchor.position : body.corePosition) + aimDirection * 0.12f;
             // The scale eases from 0.025 to 0.15 and then holds, because SmoothStep clamps once
             // age passes duration.
             var scale = Mathf.Lerp(0.025f, 0.15f, Mathf.SmoothStep(0f, 1f, age / duration));

@@ -153,9 +153,9 @@ namespace GALVARO.Plasma {
         foreach (string side in new[] { "R", "L" }) {
           float sign = side == "R" ? 1f : -1f;
           FallAngles(elapsed, sign, out float arm, out float elbow, out float thigh, out float knee);
-          Vector3 arow = Quaternion.AngleAxis(sign * arm, visual.forward) * (visual.right * sign);
-          Vector3 forearm = Quaternion.AngleAxis(sign * elbow, visual.forward) * arow;
-          Aim(Bone("upper_arm." + side), Bone("forearm." + side), arow + visual.forward * 0.18f);
+          Vector3 upperArm = Quaternion.AngleAxis(sign * arm, visual.forward) * (visual.right * sign);
+          Vector3 forearm = Quaternion.AngleAxis(sign * elbow, visual.forward) * upperArm;
+          Aim(Bone("upper_arm." + side), Bone("forearm." + side), upperArm + visual.forward * 0.18f);
           Aim(Bone("forearm." + side), Bone("hand." + side), forearm + visual.forward * 0.18f);
           Vector3 leg = Quaternion.AngleAxis(thigh, visual.right) * -visual.up;
           Aim(Bone("thigh." + side), Bone("shin." + side), leg + visual.right * (sign * 0.14f));
@@ -202,11 +202,11 @@ namespace GALVARO.Plasma {
 
       foreach (string side in new[] { "R", "L" }) {
         float sign = side == "R" ? 1f : -1f;
-        Vector3 arow = Vector3.Lerp(-visual.up * 0.45f + visual.right * (sign * 0.7f),
+        Vector3 upperArm = Vector3.Lerp(-visual.up * 0.45f + visual.right * (sign * 0.7f),
           -visual.up + visual.right * (sign * 0.22f), ease);
         Vector3 forearm = Vector3.Lerp(visual.forward * 0.78f - visual.up * 0.12f,
           -visual.up * 0.85f + visual.forward * 0.22f + visual.right * (sign * 0.2f), ease);
-        Aim(Bone("upper_arm." + side), Bone("forearm." + side), arow);
+        Aim(Bone("upper_arm." + side), Bone("forearm." + side), upperArm);
         Aim(Bone("forearm." + side), Bone("hand." + side), forearm);
         Transform arm = Bone("upper_arm." + side);
         Transform elbow = Bone("forearm." + side);

@@ -75,17 +75,17 @@ namespace GALVARO.Plasma {
       CharacterSpawnCard card = null;
       bool reserved = false;
       try {
-        CharacterSpawnCard prefab = handle.WaitForCompletion();
-        if (!prefab) {
+        CharacterSpawnCard original = handle.WaitForCompletion();
+        if (!original) {
           report("Enemy spawn card could not be loaded.");
           return;
         }
         // A copy is modified so the shared addressable card keeps its items and equipment.
-        card = UnityEngine.Object.Instantiate(prefab);
+        card = UnityEngine.Object.Instantiate(original);
         card.name = "HRPrismaticTestSpawn";
         card.equipmentToGrant = new[] { PrismaticElites.Elite.eliteEquipmentDef };
         // Keeps the card's own items and adds the HP and damage boosts on top.
-        card.itemsToGrant = (prefab.itemsToGrant ?? new ItemCountPair[0]).Concat(new[] {
+        card.itemsToGrant = (original.itemsToGrant ?? new ItemCountPair[0]).Concat(new[] {
           new ItemCountPair { itemDef = RoR2Content.Items.BoostHp, count = Mathf.RoundToInt(70f), },
           new ItemCountPair { itemDef = RoR2Content.Items.BoostDamage, count = Mathf.RoundToInt(20f), },
         }).ToArray();

@@ -53,11 +53,11 @@ namespace GALVARO.Plasma
             // Uninitialized is the body's preferred initial state, and the Body machine itself
             // starts in PlasmaSpawnGate, which lets the spawn gate pick how Plasma arrives.
             body.preferredInitialStateType = new SerializableEntityStateType(typeof(Uninitialized));
-            var body_machine = EntityStateMachine.FindByCustomName(bodyObject, "Body");
+            var bodyMachine = EntityStateMachine.FindByCustomName(bodyObject, "Body");
             // Skills with bodyMachine set run on the "Body" machine, so a clone without it could
             // not run Flashstep; failing here stops setup early instead.
-            if (!body_machine) throw new InvalidOperationException("Plasma Body state machine is missing");
-            body_machine.initialStateType = new SerializableEntityStateType(typeof(PlasmaSpawnGate));
+            if (!bodyMachine) throw new InvalidOperationException("Plasma Body state machine is missing");
+            bodyMachine.initialStateType = new SerializableEntityStateType(typeof(PlasmaSpawnGate));
             bodyObject.AddComponent<OutputController>();
             PrepareModel(bodyObject.GetComponent<ModelLocator>().modelTransform.gameObject, body);
             // The hitbox sits 1.25 units ahead of the body with a 3.2 x 2.8 x 3.4 volume;

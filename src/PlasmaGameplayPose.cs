@@ -63,8 +63,8 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
             .Where(r => r.sharedMesh && r.name.StartsWith("Body_")).ToArray();
         foreach (SkinnedMeshRenderer renderer in face)
         {
-            int rest = renderer.sharedMesh.GetBlendShapeIndex("EyesReplace_o");
-            if (rest >= 0) neutralEyes[renderer] = renderer.GetBlendShapeWeight(rest);
+            int eyes = renderer.sharedMesh.GetBlendShapeIndex("EyesReplace_o");
+            if (eyes >= 0) neutralEyes[renderer] = renderer.GetBlendShapeWeight(eyes);
         }
     }
 
@@ -85,9 +85,9 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
         foreach (SkinnedMeshRenderer renderer in face)
         {
             if (!renderer || !renderer.sharedMesh) continue;
-            int rest = renderer.sharedMesh.GetBlendShapeIndex("EyesReplace_o");
-            if (rest >= 0 && neutralEyes.TryGetValue(renderer, out float restWeight))
-                renderer.SetBlendShapeWeight(rest, Mathf.Lerp(restWeight, 100f, expression));
+            int eyes = renderer.sharedMesh.GetBlendShapeIndex("EyesReplace_o");
+            if (eyes >= 0 && neutralEyes.TryGetValue(renderer, out float restWeight))
+                renderer.SetBlendShapeWeight(eyes, Mathf.Lerp(restWeight, 100f, expression));
             int blink = renderer.sharedMesh.GetBlendShapeIndex("Eyes_Blink");
             if (blink >= 0)
                 renderer.SetBlendShapeWeight(blink, (1f - expression) * PlasmaLobbyAnimation.Blink(Time.time));
@@ -288,7 +288,7 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
         // The pose after running is the base that punch, scratch or blast blend from.
         Quaternion restUpper = upper.localRotation, restLower = lower.localRotation;
         float blend = 0f;
-        Vector3 goal = hand.position, hint2 = upper.position + visual.right * (sign * 0.22f) - visual.up * 0.35f;
+        Vector3 goal = hand.position, goalHint = upper.position + visual.right * (sign * 0.22f) - visual.up * 0.35f;
         if (attack > 0f)
         {
             Vector3 upperDirection, lowerDirection;
@@ -306,7 +306,7 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
             goal = head.position + (-visual.right * 0.19f +
                 visual.up * 0.13f + visual.forward * 0.015f +
                 visual.forward * (Mathf.Sin(idleTime * 15f) * 0.018f)) * 1.3f;
-            hint2 = upper.position + (-visual.right * 0.38f + visual.forward * 0.1f) * 1.3f;
+            goalHint = upper.position + (-visual.right * 0.38f + visual.forward * 0.1f) * 1.3f;
         }
         else if (blast)
         {
@@ -314,11 +314,11 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
             blend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(blastAge / 0.18f));
             Vector3 forward = body.inputBank ? body.inputBank.aimDirection : visual.forward;
             goal = upper.position + forward * 0.559f;
-            hint2 = upper.position + (visual.right * 0.3f - visual.up * 0.2f) * 1.3f;
+            goalHint = upper.position + (visual.right * 0.3f - visual.up * 0.2f) * 1.3f;
         }
         if (blend > 0f)
         {
-            PlasmaLobbyAnimation.Solve(upper, lower, hand, goal, hint2);
+            PlasmaLobbyAnimation.Solve(upper, lower, hand, goal, goalHint);
             upper.localRotation = Quaternion.Slerp(restUpper, upper.localRotation, blend);
             lower.localRotation = Quaternion.Slerp(restLower, lower.localRotation, blend);
         }

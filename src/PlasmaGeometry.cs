@@ -12,9 +12,9 @@ internal static class PlasmaGeometry
     /// </summary>
     public static bool HiddenVariant(Transform bone)
     {
-        for (Transform i = bone; i; i = i.parent)
+        for (Transform node = bone; node; node = node.parent)
         {
-            string name = i.name;
+            string name = node.name;
             if (name == "tail_standard" || name == "tail_mech" || name == "tail_shark" || name == "hairlong_root" || name == "doubleears_root" || name.StartsWith("horns_")) return true;
         }
         return false;

@@ -222,8 +222,8 @@ namespace GALVARO.Plasma
             for (var index = 0; index < groups.Length; index++)
             {
                 var group = groups.GetValue(index);
-                var body = group.GetType().GetField("displayRuleGroup");
-                body.SetValue(group, Fit((DisplayRuleGroup)body.GetValue(group), mounts));
+                var ruleGroupField = group.GetType().GetField("displayRuleGroup");
+                ruleGroupField.SetValue(group, Fit((DisplayRuleGroup)ruleGroupField.GetValue(group), mounts));
                 // Group entries may be value types, so the modified boxed copy must be stored back
                 // into the array.
                 groups.SetValue(group, index);

@@ -166,8 +166,8 @@ namespace GALVARO.Plasma
             Quaternion entryRotation = Quaternion.LookRotation(-entrance.normalized, Vector3.up);
             // The idle bounce and blink clock start only after the idle blend is complete at 5.95
             // s; one bounce cycle lasts 1.1 s.
-            float walkTime = Mathf.Max(0, age - 5f - .95f), walkPhase = Mathf.Repeat(walkTime / 1.1f, 1f), phase = walkPhase * 2f * Mathf.PI;
-            float air = Mathf.Sin(Mathf.PI * Mathf.Clamp01((walkPhase - .25f) / .5f)); air *= air;
+            float idleTime = Mathf.Max(0, age - 5f - .95f), idlePhase = Mathf.Repeat(idleTime / 1.1f, 1f), phase = idlePhase * 2f * Mathf.PI;
+            float air = Mathf.Sin(Mathf.PI * Mathf.Clamp01((idlePhase - .25f) / .5f)); air *= air;
             visual.localPosition = basePosition + entrance * (1f - travel) + visual.parent.InverseTransformVector(Vector3.up * (air * .008f * lookWeight * 1.3f));
             // The turn toward the camera begins 0.4 s before arrival and finishes 1.35 s later,
             // ending 32 degrees off facing.
@@ -188,21 +188,21 @@ namespace GALVARO.Plasma
                         lookWeight * Mathf.Sin(phase) * .45f, pelvisUp) * hip.rotation;
             }
             Vector3 look = ConfusedLook(age) * (1f - lookWeight);
-            Transform body = Bone("upperchest");
-            if (body)
-                body.rotation = Quaternion.AngleAxis(
+            Transform chest = Bone("upperchest");
+            if (chest)
+                chest.rotation = Quaternion.AngleAxis(
                     lookWeight * 5f + walkWeight * 2f, rotationAxis) *
-                    Quaternion.AngleAxis(-walkWeight * Mathf.Sin(cycle) * 4f + look.y * .08f, pelvisUp) * body.rotation;
+                    Quaternion.AngleAxis(-walkWeight * Mathf.Sin(cycle) * 4f + look.y * .08f, pelvisUp) * chest.rotation;
             Transform head = Bone("head");
             if (head)
                 head.rotation = Quaternion.AngleAxis(look.y - lookWeight * 5f - walkWeight * Mathf.Sin(cycle) * 1.5f, pelvisUp) *
                     Quaternion.AngleAxis(look.x, rotationAxis) * Quaternion.AngleAxis(look.z, facingAxis) * head.rotation;
-            Leg("R", 1f, cycle, walkWeight, lookWeight, walkPhase, air, baseRight);
-            Leg("L", -1f, cycle + Mathf.PI, walkWeight, lookWeight, walkPhase, air, baseLeft);
-            if (body)
+            Leg("R", 1f, cycle, walkWeight, lookWeight, idlePhase, air, baseRight);
+            Leg("L", -1f, cycle + Mathf.PI, walkWeight, lookWeight, idlePhase, air, baseLeft);
+            if (chest)
             {
-                Arm("R", 1f, body.position + (visual.right * .23f - pelvisUp * .045f + visual.forward * .28f) * 1.3f, lookWeight, cycle, walkWeight, Mathf.Sin(phase));
-                Arm("L", -1f, body.position + (-visual.right * .17f + pelvisUp * .235f + visual.forward * .2f) * 1.3f, lookWeight, cycle + Mathf.PI, walkWeight, Mathf.Sin(phase));
+                Arm("R", 1f, chest.position + (visual.right * .23f - pelvisUp * .045f + visual.forward * .28f) * 1.3f, lookWeight, cycle, walkWeight, Mathf.Sin(phase));
+                Arm("L", -1f, chest.position + (-visual.right * .17f + pelvisUp * .235f + visual.forward * .2f) * 1.3f, lookWeight, cycle + Mathf.PI, walkWeight, Mathf.Sin(phase));
             }
             // Frame-rate independent smoothing with a time constant of 0.055 s. At 60 fps
             // deltaTime 0.0167 gives about 0.26 of the way to the new pose each frame.
@@ -223,7 +223,7 @@ namespace GALVARO.Plasma
                 int blink = renderer.sharedMesh.GetBlendShapeIndex("Eyes_Blink");
                 if (blink >= 0)
                     renderer.SetBlendShapeWeight(blink,
-                        lookWeight * Blink(walkTime));
+                        lookWeight * Blink(idleTime));
             }
         }
 

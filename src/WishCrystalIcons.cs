@@ -72,10 +72,10 @@ namespace GALVARO.Plasma
                             inner = Mathf.Max(inner, alpha * Mathf.Clamp01(1.4f - distance));
                         }
                     Color original = crystalPixels[y * Size + x];
-                    Color gold = colour;
-                    gold.a = outer * 0.95f;
+                    Color glow = colour;
+                    glow.a = outer * 0.95f;
                     Color shadow = new Color(0.1f, 0.08f, 0.09f, inner * 0.85f);
-                    frame[y * Size + x] = Over(original, Over(shadow, gold));
+                    frame[y * Size + x] = Over(original, Over(shadow, glow));
                     // Fully clear pixels keep the tier colour at zero alpha, so bilinear filtering
                     // and mipmaps blend toward the glow colour rather than black fringes.
                     if (frame[y * Size + x].a < 0.001f) frame[y * Size + x] = new Color(colour.r, colour.g, colour.b, 0f);

@@ -359,8 +359,7 @@ namespace GALVARO.Plasma
             }
             float t = Mathf.SmoothStep(0f, 1f, Progress);
             Vector3 pivot = PassengerFocus();
-            Vector3 offset = CameraOffset(Progress);
-            Vector3 cameraOffset = transform.rotation * offset;
+            Vector3 cameraOffset = transform.rotation * CameraOffset(Progress);
             // Pulls the camera in front of walls between the focus and the desired spot, keeping
             // at least 0.3 units from the focus and 0.15 off the hit surface.
             if (Physics.SphereCast(pivot, .2f, cameraOffset.normalized, out RaycastHit hit,
@@ -440,7 +439,7 @@ namespace GALVARO.Plasma
                 if (behavior.prefab && IsPodAttachment(behavior.prefab.name))
                 {
                     behavior.instantiateOnStart = false;
-                    ((Behaviour)behavior).enabled = false;
+                    behavior.enabled = false;
                     behavior.prefab = null;
                 }
             }
@@ -449,7 +448,7 @@ namespace GALVARO.Plasma
                 if (spawner.prefabToSpawn && IsPodAttachment(spawner.prefabToSpawn.name))
                 {
                     spawner.spawnOnStart = false;
-                    ((Behaviour)spawner).enabled = false;
+                    spawner.enabled = false;
                     spawner.prefabToSpawn = null;
                 }
             }
@@ -689,8 +688,7 @@ namespace GALVARO.Plasma
             {
                 characterBody.bodyFlags &= ~CharacterBody.BodyFlags.IgnoreFallDamage;
             }
-            bool finish = isAuthority && characterBody && characterBody.healthComponent && characterBody.healthComponent.alive;
-            if (finish)
+            if (isAuthority && characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
             {
                 PlasmaArrivalRecovery recovery = gameObject.GetComponent<PlasmaArrivalRecovery>();
                 if (!recovery)

@@ -86,8 +86,8 @@ namespace GALVARO.Plasma {
         card.equipmentToGrant = new[] { PrismaticElites.Elite.eliteEquipmentDef };
         // Keeps the card's own items and adds the HP and damage boosts on top.
         card.itemsToGrant = (original.itemsToGrant ?? new ItemCountPair[0]).Concat(new[] {
-          new ItemCountPair { itemDef = RoR2Content.Items.BoostHp, count = Mathf.RoundToInt(70f), },
-          new ItemCountPair { itemDef = RoR2Content.Items.BoostDamage, count = Mathf.RoundToInt(20f), },
+          new ItemCountPair { itemDef = RoR2Content.Items.BoostHp, count = 70, },
+          new ItemCountPair { itemDef = RoR2Content.Items.BoostDamage, count = 20, },
         }).ToArray();
         if (!PrismaticEliteLimit.TryReserve()) {
           report("A Prismatic enemy is already alive on this stage.");

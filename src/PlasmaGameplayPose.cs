@@ -226,23 +226,22 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
         // Exponential smoothing with a 0.12 s time constant, so the result does not depend on
         // frame rate.
         scratchBlend = Mathf.Lerp(scratchBlend, scheduled, 1f - Mathf.Exp(-Time.deltaTime / 0.12f));
-        float scratch = scratchBlend;
 
         Transform chest = Bone("upperchest"), head = Bone("head");
         if (!chest || !head) return;
         lookAngle = Mathf.Lerp(lookAngle, IdleLook(idleTime), 1f - Mathf.Exp(-Time.deltaTime / 0.16f));
-        head.rotation = Quaternion.AngleAxis(lookAngle, visual.up) * Quaternion.AngleAxis(scratch * 7f, visual.forward) * head.rotation;
+        head.rotation = Quaternion.AngleAxis(lookAngle, visual.up) * Quaternion.AngleAxis(scratchBlend * 7f, visual.forward) * head.rotation;
         float twist = attack * Mathf.Lerp(-10f, 14f, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((punch - 0.22f) / 0.38f)));
         chest.rotation = Quaternion.AngleAxis(twist, visual.up) * chest.rotation;
         // Running sway is only added when no attack, blast or scratch pose is driving the chest.
-        if (attack <= 0f && !blast && scratch < 0.01f)
+        if (attack <= 0f && !blast && scratchBlend < 0.01f)
             chest.rotation = Quaternion.AngleAxis(Mathf.Sin(runPhase) * 6f * grounded, visual.up) *
                 Quaternion.AngleAxis(Mathf.Sin(runPhase * 2f) * 1.5f * grounded, visual.forward) * chest.rotation;
 
         Arm("R", 1f, runPhase, chest, head, attack, punch, 0f, blast);
         // The left arm is half a cycle out of phase. Only the left arm scratches and only the
         // right arm aims the blast.
-        Arm("L", -1f, runPhase + Mathf.PI, chest, head, attack, punch, scratch, false);
+        Arm("L", -1f, runPhase + Mathf.PI, chest, head, attack, punch, scratchBlend, false);
 
         // During a punch the lag is shorter, so the strike is not smeared.
         float lag = 1f - Mathf.Exp(-Time.deltaTime / (attack > 0f ? 0.018f : 0.05f));
@@ -256,7 +255,7 @@ public sealed class PlasmaGameplayPose : MonoBehaviour
                 item.bone.localRotation = Quaternion.Slerp(old, item.bone.localRotation, lag);
             previous[item.bone] = item.bone.localRotation;
         }
-        ApplyScratchFace(ScratchFaceWeight(scratch, moveBlend > 0.08f || airborne || attack > 0f || blast));
+        ApplyScratchFace(ScratchFaceWeight(scratchBlend, moveBlend > 0.08f || airborne || attack > 0f || blast));
         // The sweep is spawned once per punch, at phase 0.24 when the swing forward starts, and
         // lasts 40% of the punch with a 0.1 s floor.
         if (attack > 0f && !sweepStarted && punch >= 0.24f)

@@ -456,11 +456,6 @@ namespace KinematicCharacterController
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
         public void ForceUnground(float time = .1f) => ungroundTime = Mathf.Max(ungroundTime, time);
     }
-
-    public abstract class BaseCharacterController : MonoBehaviour
-    {
-        public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
-    }
 }
 
 namespace RoR2
@@ -470,8 +465,9 @@ namespace RoR2
     /// <summary>Moves by the velocity that states set, then accelerates toward the move
     /// direction (less in the air) and applies gravity; the ground is the plane y = 0.</summary>
     [DefaultExecutionOrder(-100)]
-    public sealed class CharacterMotor : BaseCharacterController
+    public sealed class CharacterMotor : MonoBehaviour
     {
+        public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
         public Vector3 velocity, moveDirection;
         public float gravityScale = 1, airControl = .25f, acceleration = 80;
         public bool isGrounded { get; private set; } = true;

@@ -201,8 +201,8 @@ namespace GALVARO.Plasma
             if (!body || !UnityEngine.Networking.NetworkClient.active)
                 return;
 
-            var end = aim.GetPoint(180f);
-            if (Physics.Raycast(aim, out var hit, 180f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            var end = aim.GetPoint(PlasmaBeamAim.Range);
+            if (Physics.Raycast(aim, out var hit, PlasmaBeamAim.Range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 end = hit.point;
             new GameObject("Plasma piercing beam")
                 .AddComponent<PlasmaBeamFlash>()

@@ -149,7 +149,7 @@ namespace GALVARO.Plasma {
           && (falling != null || seated != null || machine.state is PlasmaSpawnGate)) {
         float elapsed = seated?.Elapsed ?? falling?.Elapsed ?? 0f;
         // Without pod progress, the tumble completes after 0.95 seconds of falling.
-        float progress = seated?.Progress ?? Mathf.Clamp01(elapsed / 0.95f);
+        float progress = seated?.Progress ?? Mathf.Clamp01(elapsed / PlasmaFallingSpawn.Duration);
         foreach (string side in new[] { "R", "L" }) {
           float sign = side == "R" ? 1f : -1f;
           FallAngles(elapsed, sign, out float arm, out float elbow, out float thigh, out float knee);
@@ -185,7 +185,7 @@ namespace GALVARO.Plasma {
         ?? (falling != null ? 0f : ((PlasmaLanding)machine.state).Elapsed);
       // The landing recovery starts 2.1 s after grounding and completes at 3.75 s. For example,
       // age 2.925 gives absorb 0.5.
-      float absorb = Mathf.Clamp01((age - 2.1f) / 1.65f);
+      float absorb = Mathf.Clamp01((age - PlasmaLanding.HoldDuration) / PlasmaLanding.RiseDuration);
       // guide raises the crouched hip during the first 48% of absorb; ease hands it back to the
       // animated pose from 35% on.
       float guide = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(absorb / 0.48f));

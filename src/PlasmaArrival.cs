@@ -153,8 +153,8 @@ namespace GALVARO.Plasma
         public const float HoldDuration = 2.1f;
         public const float RiseDuration = 1.65f;
         /// <summary>
-        /// Total time before control returns to the main state, longer than HoldDuration plus
-        /// RiseDuration (3.75 against 3.75 with no slack, so the two together fill it).
+        /// Total time before control returns to the main state: HoldDuration plus RiseDuration, so
+        /// the rise ends as control returns.
         /// </summary>
         public const float Duration = 3.75f;
 

@@ -258,8 +258,8 @@ namespace GALVARO.Plasma
 
         /// <summary>
         /// Ease-in over the first 18% and a mirrored ease-out over the last 18%, with a linear
-        /// middle. The ease segment ends at 0.09, which matches (0.18 - 0.09) / 0.82 = 0.11 above
-        /// it... continuity is kept because the ease ends at half of 0.18/0.82 scaled by u = 1.
+        /// middle. At t = 0.18 both pieces give 0.09 / 0.82, about 0.11, so the curve is
+        /// continuous.
         /// </summary>
         internal static float Travel(float t)
         {

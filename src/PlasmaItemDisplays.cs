@@ -46,13 +46,13 @@ namespace GALVARO.Plasma
                             donorBones[bones[index]] = skin.transform.localToWorldMatrix * poses[index].inverse;
                 }
             var pairsBySource = pairs.Where(p => p.source && p.target).ToDictionary(p => p.source, p => p);
-            var mountsBySource = new Dictionary<string, Mount>();
-            var locatorPairs = typeof(ChildLocator).GetField("transformPairs", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            var mountsByChildName = new Dictionary<string, Mount>();
+            var pairsField = typeof(ChildLocator).GetField("transformPairs", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             // The array is cloned and the edited copy is written back afterwards.
-            var oldLocatorPairs = (ChildLocator.NameTransformPair[])((ChildLocator.NameTransformPair[])locatorPairs.GetValue(locator)).Clone();
-            for (var index = 0; index < oldLocatorPairs.Length; index++)
+            var locatorEntries = (ChildLocator.NameTransformPair[])((ChildLocator.NameTransformPair[])pairsField.GetValue(locator)).Clone();
+            for (var index = 0; index < locatorEntries.Length; index++)
             {
-                var original = oldLocatorPairs[index].transform;
+                var original = locatorEntries[index].transform;
                 if (!original) continue;
                 var parent = original;
                 while (parent && !pairsBySource.ContainsKey(parent)) parent = parent.parent;
@@ -66,7 +66,7 @@ namespace GALVARO.Plasma
                 // The target frame takes the donor scale so points in donor-bone space keep their
                 // size; the pair offset is removed from the target rotation.
                 var targetFrame = Matrix4x4.TRS(pair.target.position, pair.target.rotation * Quaternion.Inverse(pair.offset), donorScale);
-                var holder = new GameObject("PlasmaItem_" + oldLocatorPairs[index].name).transform;
+                var holder = new GameObject("PlasmaItem_" + locatorEntries[index].name).transform;
                 holder.SetParent(pair.target, false);
                 var local = parent.InverseTransformPoint(original.position);
                 holder.position = targetFrame.MultiplyPoint3x4(local);
@@ -102,22 +102,22 @@ namespace GALVARO.Plasma
                 }
                 // Keyed by locator name because display rules refer to children by childName; a
                 // repeated name keeps the last mount.
-                mountsBySource[oldLocatorPairs[index].name] = mount;
-                oldLocatorPairs[index].transform = holder;
+                mountsByChildName[locatorEntries[index].name] = mount;
+                locatorEntries[index].transform = holder;
             }
-            locatorPairs.SetValue(locator, oldLocatorPairs);
+            pairsField.SetValue(locator, locatorEntries);
             var ruleSet = character.itemDisplayRuleSet;
             // A copy is edited so the shared rule set asset is left unchanged.
             var fitted = UnityEngine.Object.Instantiate(ruleSet);
             fitted.name = "HRPlasmaItemDisplays";
             var groups = ruleSet.keyAssetRuleGroups == null ? Array.Empty<ItemDisplayRuleSet.KeyAssetRuleGroup>() : (ItemDisplayRuleSet.KeyAssetRuleGroup[])ruleSet.keyAssetRuleGroups.Clone();
             for (var index = 0; index < groups.Length; index++)
-                groups[index].displayRuleGroup = Fit(groups[index].displayRuleGroup, mountsBySource);
+                groups[index].displayRuleGroup = Fit(groups[index].displayRuleGroup, mountsByChildName);
             fitted.keyAssetRuleGroups = groups;
-            FitLegacy(ruleSet, fitted, "namedItemRuleGroups", mountsBySource);
-            FitLegacy(ruleSet, fitted, "namedEquipmentRuleGroups", mountsBySource);
+            FitLegacy(ruleSet, fitted, "namedItemRuleGroups", mountsByChildName);
+            FitLegacy(ruleSet, fitted, "namedEquipmentRuleGroups", mountsByChildName);
             character.itemDisplayRuleSet = fitted;
-            Plugin.Log.LogInfo($"Plasma item mounts: {mountsBySource.Count} attached to Plasma's rig; {mountsBySource.Values.Count(m => m.hasDonor && m.hasTarget)} calibrated from mesh bounds.");
+            Plugin.Log.LogInfo($"Plasma item mounts: {mountsByChildName.Count} attached to Plasma's rig; {mountsByChildName.Values.Count(m => m.hasDonor && m.hasTarget)} calibrated from mesh bounds.");
         }
         private static float SafeScale(float value, float divisor)
         {
